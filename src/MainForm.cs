@@ -148,6 +148,9 @@ namespace TellaRex
 
         protected override bool ShowWithoutActivation { get { return NoTray; } }
 
+        // Mono's WinForms has no Control.DeviceDpi; this is the DPI that AutoScaleMode.Dpi scales by.
+        private new int DeviceDpi { get { return (int)CurrentAutoScaleDimensions.Width; } }
+
         protected override void SetVisibleCore(bool value)
         {
             // Start minimized: create the handle but keep the window hidden until someone opens it.

@@ -137,13 +137,13 @@ namespace TellaRex {
       string saved = address == settings.Get("url") ? settings.Get("cafile") : null;
       if (!string.IsNullOrEmpty(saved) && System.IO.File.Exists(saved)) {
         try {
-          new Dashboard(address, saved).Json("/api/bribeno/version", authorized: false, timeout: 15);
+          new Dashboard(address, saved).Json("/api/bribeno/version", auth: false, timeoutSeconds: 15);
           return saved;
         } catch (DashboardError e) { throw new InvalidOperationException(NotReady(address, e)); }
         catch { /* The saved certificate no longer matches: check again below. */ }
       }
       try {
-        new Dashboard(address).Json("/api/bribeno/version", authorized: false, timeout: 15);
+        new Dashboard(address).Json("/api/bribeno/version", auth: false, timeoutSeconds: 15);
         return null;
       } catch (DashboardError e) {
         throw new InvalidOperationException(NotReady(address, e));
@@ -173,9 +173,9 @@ namespace TellaRex {
         try {
           // Proves the written file really lets the connection through before its path is returned
           // for saving.
-          new Dashboard(address, path).Json("/api/bribeno/version", authorized: false, timeout: 15);
-        } catch (DashboardError e) {
-          throw new InvalidOperationException(NotReady(address, e));
+          new Dashboard(address, path).Json("/api/bribeno/version", auth: false, timeoutSeconds: 15);
+        } catch (DashboardError refused) {
+          throw new InvalidOperationException(NotReady(address, refused));
         }
         return path;
       }
