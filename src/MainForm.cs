@@ -377,7 +377,7 @@ namespace TellaRex
             // The colour depends on how the message starts, so rewording a Log.Say message can
             // change its colour.
             if (what.StartsWith("Couldn't") || what.StartsWith("Can't") || what.StartsWith("TellaRex stopped")
-                || what.StartsWith("A new BRIBENO")
+                || what.StartsWith("A new TellaRex")
                 || (what.StartsWith("BRIBENO addon") && what.Contains("Automatic"))) color = Theme.Amber;
             else if (what.StartsWith("Sent ") || what.StartsWith("Back online") || what.StartsWith("Updated") || what.StartsWith("Installed")) color = Theme.Green;
 
