@@ -1,0 +1,1 @@
+-- A sample extra addon that the dashboard stand-in (stubs/dashboard) lists.
