@@ -1,7 +1,8 @@
 // The stand-in for the player's dashboard, a server that can't be had here: a small HTTPS server
 // on 127.0.0.1 that answers TellaRex's calls (src/TellaRex.cs Dashboard, src/SyncEngine.cs,
 // src/SettingsForm.cs) from its data folder and from what it has been sent since it started.
-//   dotnet run --project stubs/dashboard -- --port 8443 --data DIR --token TOKEN
+//   dotnet run --project stubs/dashboard -- --port 8443 --data DIR --token TOKEN   (DIR absolute:
+//   dotnet run starts it in its project folder)
 // DIR holds addons/<Name>/<Name>.toc (with a "## Version:" line) and the addon's files, and may
 // hold a release, TellaRex.exe with its hex signature in TellaRex.exe.sig. On its first start it
 // makes a self-signed certificate for 127.0.0.1, kept in DIR as dashboard.pfx and dashboard.pem.
