@@ -43,30 +43,30 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
 var app = builder.Build();
 
+string release = Path.Combine(data, "TellaRex.exe");
+var refused = Error(401, "a valid push token is needed");
+// The calls that need the push token, sent as "Authorization: Bearer <token>".
+var pushed = app.MapGroup("").AddEndpointFilter((call, next) => Authorized(call.HttpContext) ? next(call) : ValueTask.FromResult<object>(refused));
+
 app.MapGet("/api/bribeno/version", () =>
 {
     var core = Addon("BRIBENO");
     if (core == null) return Error(404, "there is no BRIBENO addon in " + addons);
     var info = new Dictionary<string, object> { ["version"] = core.Value.Version, ["zip"] = "/api/bribeno/addons/BRIBENO.zip", ["sha256"] = Sha256(core.Value.Zip) };
-    string exe = Path.Combine(data, "TellaRex.exe");
-    if (File.Exists(exe))
+    if (File.Exists(release))
     {
-        var sync = new Dictionary<string, object> { ["sha256"] = Sha256(File.ReadAllBytes(exe)), ["url"] = "/api/bribeno/TellaRex.exe" };
-        if (File.Exists(exe + ".sig")) sync["signature"] = File.ReadAllText(exe + ".sig").Trim();
+        var sync = new Dictionary<string, object> { ["sha256"] = Sha256(File.ReadAllBytes(release)), ["url"] = "/api/bribeno/TellaRex.exe" };
+        if (File.Exists(release + ".sig")) sync["signature"] = File.ReadAllText(release + ".sig").Trim();
         info["sync"] = sync;
     }
     return Results.Json(info);
 });
 
 app.MapGet("/api/bribeno/TellaRex.exe", () =>
-{
-    string exe = Path.Combine(data, "TellaRex.exe");
-    return File.Exists(exe) ? Results.File(File.ReadAllBytes(exe), "application/octet-stream") : Error(404, "there is no release");
-});
+    File.Exists(release) ? Results.File(File.ReadAllBytes(release), "application/octet-stream") : Error(404, "there is no release"));
 
-app.MapGet("/api/bribeno/addons", (HttpContext http) =>
+pushed.MapGet("/api/bribeno/addons", () =>
 {
-    if (!Authorized(http)) return Error(401, "a valid push token is needed");
     var list = new List<object>();
     foreach (string folder in Directory.GetDirectories(addons).Order(StringComparer.Ordinal))
     {
@@ -79,13 +79,12 @@ app.MapGet("/api/bribeno/addons", (HttpContext http) =>
 
 app.MapGet("/api/bribeno/addons/{name}.zip", (HttpContext http, string name) =>
 {
-    if (name != "BRIBENO" && !Authorized(http)) return Error(401, "a valid push token is needed");
+    if (name != "BRIBENO" && !Authorized(http)) return refused;
     return Addon(name) is { } addon ? Results.File(addon.Zip, "application/zip") : Error(404, "there is no addon " + name);
 });
 
-app.MapGet("/api/bribeno/prices", (HttpContext http) =>
+pushed.MapGet("/api/bribeno/prices", () =>
 {
-    if (!Authorized(http)) return Error(401, "a valid push token is needed");
     var text = new StringBuilder("-- BRIBENO prices: the mean auction sale price of each item, in copper\nBRIBENO_PRICE_DATA = {\n");
     lock (state)
         foreach (var item in state.Sales.GroupBy(s => s.Item).OrderBy(g => g.Key, StringComparer.Ordinal))
@@ -93,9 +92,8 @@ app.MapGet("/api/bribeno/prices", (HttpContext http) =>
     return Results.Text(text.Append("}\n").ToString(), "text/plain; charset=utf-8");
 });
 
-app.MapPost("/api/bribeno/upload", async (HttpContext http) =>
+pushed.MapPost("/api/bribeno/upload", async (HttpContext http) =>
 {
-    if (!Authorized(http)) return Error(401, "a valid push token is needed");
     Table saved;
     try
     {
@@ -128,9 +126,8 @@ app.MapPost("/api/bribeno/upload", async (HttpContext http) =>
     return Results.Json(new { characters, ledger = new { added } });
 });
 
-app.MapPost("/api/my-auctions/import", async (HttpContext http) =>
+pushed.MapPost("/api/my-auctions/import", async (HttpContext http) =>
 {
-    if (!Authorized(http)) return Error(401, "a valid push token is needed");
     // Each line is a Lua table field, ["r@Realm@internalData@csvSales"] = "csv", so Lua reads them.
     var lines = (await new StreamReader(http.Request.Body).ReadToEndAsync()).Split('\n').Where(l => l.Trim().Length > 0);
     Table fields;
