@@ -243,8 +243,9 @@ namespace TellaRex
             if (old == null || !old.IsAlive) { Start(); return; }
             Log.Say("Applying the new settings…");
             // The Join happens off the UI thread, so the window stays responsive while the old
-            // worker finishes its current step.
-            Thread finish = new Thread(delegate() { old.Join(); BeginInvoke(new Action(Start)); });
+            // worker finishes its current step. A later restart for the same old worker finds
+            // worker already replaced and starts no second one.
+            Thread finish = new Thread(delegate() { old.Join(); BeginInvoke(new Action(delegate { if (worker == old) Start(); })); });
             finish.IsBackground = true;
             finish.Start();
         }

@@ -204,19 +204,28 @@ public class JobTests
                 using (var form = new MainForm(false, false, show))
                 {
                     var until = DateTime.Now.AddSeconds(60);
+                    DateTime? restarted = null;
                     Ui.Every(() =>
                     {
-                        status = Ui.Field<Label>(form, "status").Text;
-                        sent = Ui.Field<Label>(form, "sentValue").Text;
-                        if (sent.Contains("BRIBENO (SAMPLE)") || DateTime.Now > until)
+                        if (restarted == null)
+                        {
+                            status = Ui.Field<Label>(form, "status").Text;
+                            sent = Ui.Field<Label>(form, "sentValue").Text;
+                            // Settings confirmed twice while the worker still runs.
+                            if (sent.Contains("BRIBENO (SAMPLE)")) { form.RestartWorker(); form.RestartWorker(); restarted = DateTime.Now; }
+                        }
+                        bool done = restarted != null && box.Said("Watching for WoW saves") >= 2 && DateTime.Now > restarted.Value.AddSeconds(5);
+                        if (done || DateTime.Now > until)
                             ((Button)Ui.All(form).Single(c => c is Button && c.Text == "Quit")).PerformClick();
-                        return sent.Contains("BRIBENO (SAMPLE)");
+                        return done;
                     });
                     Application.Run(form);
                 }
             });
             Assert.Equal("● Watching for WoW saves", status);
             Assert.Contains("BRIBENO (SAMPLE): 2 characters; updated", sent);
+            // One new worker, not two.
+            Assert.Equal(2, box.Said("Watching for WoW saves"));
         }
     }
 
