@@ -1,10 +1,6 @@
 using System;
-using System.IO;
-using System.Net.Sockets;
 using System.Numerics;
-using System.Security.Authentication;
 using System.Security.Cryptography;
-using System.Windows.Forms;
 
 namespace TellaRex
 {
