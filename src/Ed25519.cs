@@ -73,7 +73,7 @@ namespace TellaRex
             if (y >= P) return null;
             BigInteger x2 = Mod((y * y - 1) * Inv(D * y * y + 1));
             // x = 0 has no negative, so a set sign bit with x = 0 is invalid.
-            if (x2.IsZero) return sign == 0 ? BigInteger.Zero : (BigInteger?)null;
+            if (x2.IsZero) return sign == 0 ? BigInteger.Zero : null;
             // Since P ≡ 5 mod 8, this power gives a square root of x2 or of -x2; the next line
             // corrects the second case.
             BigInteger x = BigInteger.ModPow(x2, (P + 3) / 8, P);

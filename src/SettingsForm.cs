@@ -159,12 +159,12 @@ namespace TellaRex {
         string fingerprint = Certificates.Fingerprint(der);
         // Connect runs on a worker thread, so the question must be shown through Invoke on the UI
         // thread. The worker waits for the answer.
-        bool ok = (bool)Invoke((Func<bool>)(() =>
+        bool ok = (bool)Invoke(() =>
           MessageBox.Show(this,
             address + " uses its own certificate. Its fingerprint is:\n\n" + fingerprint +
             "\n\nAn admin can compare it with the server's certificate. It only changes if the server gets a new one." +
             "\n\nTrust it?", "Trust the dashboard's certificate?",
-            MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes));
+            MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
         if (!ok) throw new InvalidOperationException("The dashboard's certificate was not trusted, so nothing was saved.");
         System.IO.Directory.CreateDirectory(Settings.ConfigDir);
         // A fixed file name, so trusting a new certificate replaces the previous file.

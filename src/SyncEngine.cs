@@ -323,7 +323,7 @@ namespace TellaRex
             // The hash is recorded only after the upload succeeded, so a failed upload is retried
             // on the next pass.
             sent[path] = sha;
-            settings.Set(("sent", (object)sent.ToDictionary(kv => kv.Key, kv => (object)kv.Value)));   // remember across restarts
+            settings.Set(("sent", sent.ToDictionary(kv => kv.Key, kv => (object)kv.Value)));   // remember across restarts
             Reached();
             string text = describe(path, result);
             LastSent = (DateTime.Now, text);
