@@ -349,7 +349,7 @@ namespace TellaRex
 
         private void OpenDashboard()
         {
-            try { Process.Start(new ProcessStartInfo(settings.Get("url") ?? "https://dashboard.example") { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(settings.Get("url") ?? SettingsForm.DefaultUrl) { UseShellExecute = true }); }
             catch (Exception e) { Log.Say("Couldn't open the browser: " + e.Message); }
         }
 

@@ -261,7 +261,7 @@ namespace TellaRex
                 string name = Convert.ToString(dict.TryGetValue("name", out nameObj) ? nameObj : "");
                 // The name becomes a folder and file name, so anything that doesn't match
                 // AddonName is skipped.
-                if (name == "BRIBENO" || !Wow.AddonName.IsMatch(name)) continue;   // BRIBENO itself is the core addon above
+                if (name == Wow.Addon || !Wow.AddonName.IsMatch(name)) continue;   // BRIBENO itself is the core addon above
                 string version = Convert.ToString(dict["version"]);
                 string installed = Wow.InstalledVersion(wowDir, name);
                 if (installed != null && Wow.CompareVersions(installed, version) >= 0)

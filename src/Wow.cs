@@ -74,9 +74,9 @@ namespace TellaRex
         }
 
         /// <summary>The addon's folder under Interface\AddOns.</summary>
-        public static string AddonFolder(string wowDir, string name = "BRIBENO") { return Path.Combine(wowDir, "Interface", "AddOns", name); }
+        public static string AddonFolder(string wowDir, string name = Addon) { return Path.Combine(wowDir, "Interface", "AddOns", name); }
 
-        public static string InstalledVersion(string wowDir, string name = "BRIBENO")
+        public static string InstalledVersion(string wowDir, string name = Addon)
         {
             try
             {
@@ -92,7 +92,7 @@ namespace TellaRex
 
         /// <summary>Unpacks the addon zip into Interface\AddOns, replacing any previous install; returns the number of files written.
         /// Every file in the zip must sit directly under one directory named after the addon ("BRIBENO/BRIBENO.toc"); anything else is refused.</summary>
-        public static int InstallAddon(byte[] zip, string wowDir, string name = "BRIBENO")
+        public static int InstallAddon(byte[] zip, string wowDir, string name = Addon)
         {
             if (!AddonName.IsMatch(name)) throw new InvalidDataException("unexpected addon name: " + name);
             string root = Path.Combine(wowDir, "Interface", "AddOns");
