@@ -12,9 +12,6 @@ namespace TellaRex
 {
     public sealed class SyncEngine
     {
-        /// <summary>
-        /// none
-        /// </summary>
         private static readonly byte[] ReleaseKey = Ed25519.FromHex("a19d34cfa6214cbb56ff21ea563da12215fad9b7cf818c2fefb3c4660d0492a2");   // public half of the release signing key
         public const int CheckSeconds = 10;
         private const int UpdateSeconds = 1800;
