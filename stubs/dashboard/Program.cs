@@ -1,5 +1,5 @@
 // The stand-in for the player's dashboard, a server that can't be had here: a small HTTPS server
-// on 127.0.0.1 that answers TellaRex's calls (src/TellaRex.cs Dashboard, src/SyncEngine.cs,
+// on 127.0.0.1 that answers TellaRex's calls (src/Dashboard.cs, src/SyncEngine.cs,
 // src/SettingsForm.cs) from its data folder and from what it has been sent since it started.
 //   dotnet run --project stubs/dashboard -- --port 8443 --data DIR --token TOKEN   (DIR absolute:
 //   dotnet run starts it in its project folder)
